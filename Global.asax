@@ -1,0 +1,1 @@
+<%@ Application Inherits="MelodyManager.Global" Language="C#" %>
