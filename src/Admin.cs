@@ -18,6 +18,7 @@ namespace MelodyManager
         private static Logger log = LogManager.GetCurrentClassLogger();
 
         [XmlSerializerFormat]
+        [OperationContract]
         [WebInvoke(Method = "GET", UriTemplate = "/ping", ResponseFormat = WebMessageFormat.Xml)]
         public XmlDocument getResponse()
         {

@@ -19,6 +19,7 @@ namespace MelodyManager
     {
         static Logger log = NLog.LogManager.GetCurrentClassLogger();
 
+        [OperationContract]
         [WebInvoke(Method = "GET",
             UriTemplate = "/output/{task}/{jobId}", ResponseFormat = WebMessageFormat.Xml)]
         [XmlSerializerFormat]
@@ -81,6 +82,7 @@ namespace MelodyManager
             }
         }
 
+        [OperationContract]
         [WebInvoke(Method = "GET",
             UriTemplate = "/{task}/{jobId}", ResponseFormat = WebMessageFormat.Xml)]
         [XmlSerializerFormat]
@@ -106,6 +108,7 @@ namespace MelodyManager
         
         
         [XmlSerializerFormat]
+        [OperationContract]
         [WebInvoke(Method = "GET",
             UriTemplate = "info/{task}", ResponseFormat = WebMessageFormat.Xml)]
         public XmlDocument GetTaskInformations(string task)
@@ -129,6 +132,7 @@ namespace MelodyManager
         }
 
         [XmlSerializerFormat]
+        [OperationContract]
         [WebInvoke(Method = "GET", UriTemplate = "/{task}/{filename}?priority={priority}", ResponseFormat = WebMessageFormat.Xml)]
         public XmlDocument addTask(string task, string filename, Int32 priority)
         {
@@ -155,6 +159,7 @@ namespace MelodyManager
             return result;
         }
         
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "/{task}/{filename}?priority={priority}", ResponseFormat = WebMessageFormat.Xml)]
         [XmlSerializerFormat]
         public XmlDocument addTaskWithFile(string task, string filename, Int32 priority, Stream postFile)
@@ -195,6 +200,7 @@ namespace MelodyManager
         }
 
         [XmlSerializerFormat]
+        [OperationContract]
         [WebInvoke(Method = "GET", UriTemplate = "/{task}?priority={priority}", ResponseFormat = WebMessageFormat.Xml)]
         public XmlDocument addTaskWithoutFile(string task, Int32 priority)
         {
@@ -218,6 +224,7 @@ namespace MelodyManager
             return result;
         }
         
+        [OperationContract]
         [WebInvoke(Method = "GET",
             UriTemplate = "/cancel/{task}", ResponseFormat = WebMessageFormat.Xml)]
         [XmlSerializerFormat]
@@ -238,6 +245,7 @@ namespace MelodyManager
             }
         }
 
+        [OperationContract]
         [WebInvoke(Method = "GET",
             UriTemplate = "/cancel/{task}/{jobId}", ResponseFormat = WebMessageFormat.Xml)]
         [XmlSerializerFormat]
