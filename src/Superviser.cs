@@ -84,7 +84,7 @@ namespace MelodyManager
 
         [OperationContract]
         [WebInvoke(Method = "GET",
-            UriTemplate = "/{task}/{jobId}", ResponseFormat = WebMessageFormat.Xml)]
+            UriTemplate = "info/{task}/{jobId}", ResponseFormat = WebMessageFormat.Xml)]
         [XmlSerializerFormat]
         public XmlDocument getTaskInformation(string task, string jobId)
         {
