@@ -34,10 +34,10 @@ namespace MelodyManager
         /// </summary>
         private static readonly int minMemoryClearDirectories =
             Convert.ToInt32(ConfigurationManager.AppSettings["MelodyManager.minMemoryClearDirectories"] ?? "200");
-        private List<Task> _tasks;
-        private String _queueFilename;
-        private Thread clearThread;
-        private bool processClear = true;
+        private static List<Task> _tasks;
+        private static String _queueFilename;
+        private static Thread clearThread;
+        private static bool processClear = true;
 
         private void Application_End(object sender, EventArgs e)
         {
