@@ -74,7 +74,8 @@ namespace MelodyManager
                 log.Debug("Queue Serialized");
                 try
                 {
-                    clearThread.Join(1000);
+                    if (!clearThread.Join(1000))
+                        clearThread.Abort();
                 }
                 catch
                 {
@@ -164,8 +165,9 @@ namespace MelodyManager
                             if (!processClear)
                                 break;
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            log.Warn("Unable to clear directories of task '{0}': {1}", taskConfig.Id, ex.Message);
                         }
                     }
                 }
@@ -237,7 +239,7 @@ namespace MelodyManager
                     {
                         lock (Controller.Jobs)
                         {
-                            Controller.Jobs = (List<Job>) xs.Deserialize(reader);
+                            Controller.Jobs.AddRange((List<Job>) xs.Deserialize(reader));
                             reader.Close();
                         }
                     }

@@ -52,8 +52,9 @@ namespace MelodyManager
         /// this blocks until an instance is granted.
         /// </summary>
         public void GetInstance(Job job) {
-            if (_inddInstances == null)
-                Init();
+            lock ("_inddInstances")
+                if (_inddInstances == null)
+                    Init();
             if (job.MaxInDesignInstances != 0)
             {
                 _log.Info("InDesign instance requested for task '{0}' with jobid '{1}'", job.Task, job.JobId);
@@ -74,6 +75,10 @@ namespace MelodyManager
             // The string literal is interned, so this and FindInstance lock the same object.
             lock ("_inddInstances")
             {
+                // A job that owns no instance has nothing to free; reading its InDesignInstance
+                // below would request one while this lock is held.
+                if (_inddInstances == null || !_inddInstances.Exists(i => i.JobId == job.JobId))
+                    return;
                 var inddInstance = _inddInstances.Find(i => i.Name == job.InDesignInstance);
                 if (inddInstance != null)
                 {

@@ -58,7 +58,8 @@ namespace MelodyManager
             process = false;
             try
             {
-                processingJobsThread.Join(1000);
+                if (!processingJobsThread.Join(1000))
+                    throw new TimeoutException("The job still running did not end within one second");
                 this.plugin = null;
             }
             catch (Exception e)

@@ -16,7 +16,7 @@ namespace MelodyManager
           object parent, object configContext, System.Xml.XmlNode section)
         {
             List<TaskConfiguration> myConfigObject = new List<TaskConfiguration>();
-            foreach (XmlNode tasks in section.ChildNodes)
+            foreach (XmlNode tasks in section.SelectNodes("*"))
             {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(TaskConfiguration));
                 // The as-cast leaves a null entry for a node that does not deserialize to

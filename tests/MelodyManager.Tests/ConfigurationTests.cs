@@ -14,7 +14,7 @@ namespace MelodyManager.Tests
         {
             var section = new XmlDocument();
             section.LoadXml(
-                "<tasks><task id='a' active='true' nbProcess='2' maxInDesignInstances='-1'><inputPath>in</inputPath>" +
+                "<tasks><!-- tasks --><task id='a' active='true' nbProcess='2' maxInDesignInstances='-1'><inputPath>in</inputPath>" +
                 "<script language='CSharp'><pluginFiles><pluginFile>a.cs</pluginFile></pluginFiles><externalAssemblies/></script></task>" +
                 "<task id='b'><script language='VBNet'/></task></tasks>");
 

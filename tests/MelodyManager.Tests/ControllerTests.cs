@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace MelodyManager.Tests
@@ -58,6 +60,29 @@ namespace MelodyManager.Tests
             Controller.clearQueue();
 
             Assert.Equal(new[] { "old waiting", "recent finished" }, Controller.Jobs.ConvertAll(j => j.JobId));
+        }
+
+        [Fact]
+        public void StopAbortsAJobStillRunning()
+        {
+            // Task resolves the assemblies a script references against the private bin path, which
+            // the ASP.NET host sets.
+            AppDomain.CurrentDomain.AppendPrivatePath(AppDomain.CurrentDomain.BaseDirectory);
+            string script = Path.GetTempFileName() + ".cs";
+            File.WriteAllText(script, "public class Slow : MelodyManager.IPlugin { public void OnStart(MelodyManager.TaskConfiguration c, NLog.Logger l) {} public void OnStop() {} " +
+                "public string OnProcess(MelodyManager.Job j, string i, string o) { System.Threading.Thread.Sleep(60000); return \"\"; } }");
+            var task = new Task(new TaskConfiguration { Id = "slow", InputPath = Path.GetTempPath(), OutputPath = Path.GetTempPath(),
+                Script = new ScriptConfiguration { Language = "CSharp", PluginFiles = new List<string> { script }, ExternalAssemblies = new List<string>() } });
+            Job job = NewJob("slow", "slow", 1, 0);
+            Controller.Jobs = new List<Job> { job };
+            task.Start();
+            while (job.Status == "waiting")
+                Thread.Sleep(100);
+
+            task.Stop();
+
+            Thread.Sleep(1000);
+            Assert.Equal("error", job.Status);
         }
     }
 }

@@ -51,6 +51,9 @@ namespace MelodyManager.Tests
 
             Job next = NewJob("s3", "s", -1);
             Assert.NotEqual(instance, next.InDesignInstance);
+            var neverAsked = new Thread(() => NewJob("s4", "s", 1).FreeInddInstance());
+            neverAsked.Start();
+            Assert.True(neverAsked.Join(1000));
             owner.FreeInddInstance();
             next.FreeInddInstance();
         }
