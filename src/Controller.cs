@@ -32,7 +32,6 @@ namespace MelodyManager
 			XmlDocument myXmlDocument = new XmlDocument();
 			myXmlDocument.Load(ms);
 			ms.Close();
-			xs = null;
 			return myXmlDocument;
 		}
 

@@ -122,8 +122,7 @@ namespace MelodyManager
                     // taken.
                     if (job.MaxInDesignInstances == -1)
                     {
-                        var realInstances = _inddInstances.Count(i => i.State == InddInstance.States.Available);
-                        numInstances = realInstances;
+                        numInstances = _inddInstances.Count(i => i.State == InddInstance.States.Available);
                         numMaxInstances = _inddInstances.Count;
                         inddInstance = _inddInstances.Find(i => i.State == InddInstance.States.Available);
                     }

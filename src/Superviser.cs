@@ -319,7 +319,6 @@ namespace MelodyManager
                     data.Add(new Parameter() { Key = key, Value = parameters[key] });
                 }
                 job.Parameters = data;           
-                data=null;
                 
                 // The job is queued before the response is built, so renderJobInformation can find
                 // it by id. If the job has already left "waiting" by then, its Index is 0.
@@ -376,32 +375,29 @@ namespace MelodyManager
             XmlDocument document;
             try
             {
-                IEnumerable<Job> jobQuery;
+                Job jobToRender = null;
+                lock (Controller.Jobs)
                 {
-                    Job jobToRender = null;
-                    lock (Controller.Jobs)
+                    jobToRender = Controller.Jobs.Where(job => job.JobId == jobId).SingleOrDefault();
+                    // The lookup and the position count both run under the lock, so the count
+                    // sees the same job list. If the job id is unknown, jobToRender is null,
+                    // and the exception is caught below, so the method returns null.
+                    if (jobToRender.Status == "waiting")
                     {
-                        jobToRender = Controller.Jobs.Where(job => job.JobId == jobId).SingleOrDefault();
-                        // The lookup and the position count both run under the lock, so the count
-                        // sees the same job list. If the job id is unknown, jobToRender is null,
-                        // and the exception is caught below, so the method returns null.
-                        if (jobToRender.Status == "waiting")
-                        {
-                            // The queue position counts waiting jobs of the same task with a
-                            // priority value less than or equal to this job's and an insertion
-                            // time no later than its own, including the job itself. For example,
-                            // the first waiting job with the lowest priority value gets Index 1.
-                            jobQuery = Controller.Jobs.Where(job => job.Status == "waiting" && job.Task == jobToRender.Task && job.Priority <= jobToRender.Priority && job.InsertionDate <= jobToRender.InsertionDate);
-                            result.Index = jobQuery.Count();
-                        }
-                        else
-                            result.Index = 0;
+                        // The queue position counts waiting jobs of the same task with a
+                        // priority value less than or equal to this job's and an insertion
+                        // time no later than its own, including the job itself. For example,
+                        // the first waiting job with the lowest priority value gets Index 1.
+                        var jobQuery = Controller.Jobs.Where(job => job.Status == "waiting" && job.Task == jobToRender.Task && job.Priority <= jobToRender.Priority && job.InsertionDate <= jobToRender.InsertionDate);
+                        result.Index = jobQuery.Count();
                     }
-                    result.jobId = jobToRender.JobId;
-                    result.Message = jobToRender.Message;
-                    result.Status = jobToRender.Status;
-                    result.Content = jobToRender.Content;
+                    else
+                        result.Index = 0;
                 }
+                result.jobId = jobToRender.JobId;
+                result.Message = jobToRender.Message;
+                result.Status = jobToRender.Status;
+                result.Content = jobToRender.Content;
                 document = Controller.SerializeObject(typeof(Result), result);
             }
             catch (Exception exc)
@@ -452,7 +448,6 @@ namespace MelodyManager
             try
             {
                 List<Job> jobList;
-                List<Result> result = new List<Result>();
                 string status = string.Empty;
                 // Empty or missing filters are ignored, so with no filters every job of the task
                 // is listed.
@@ -476,7 +471,6 @@ namespace MelodyManager
                     parameters.Remove("queueId");
                 }
                 WebOperationContext.Current.OutgoingResponse.ContentType = "application/xml";
-                jobList = null;
                 lock (Controller.Jobs)
                 {
                     // Snapshots are taken under the lock with ToList, so the filtering and later
@@ -516,7 +510,7 @@ namespace MelodyManager
             {
                 Directory.CreateDirectory(currentTaskConfiguration.InputPath);
 
-                inputFile = Path.Combine(currentTaskConfiguration.InputPath, jobId.ToString());
+                inputFile = Path.Combine(currentTaskConfiguration.InputPath, jobId);
                 Directory.CreateDirectory(inputFile);
 
                 if (filename != null)

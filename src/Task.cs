@@ -41,7 +41,6 @@ namespace MelodyManager
                 // started task always holds a plug-in.
                 if(this.plugin == null)
                     throw new ArgumentException("PlugIn does not implement the IPlugin interface!");
-                pg = null;
                 this.taskConfiguration = configuration;
             }
             catch (Exception e)
@@ -107,12 +106,12 @@ namespace MelodyManager
                             {
                                 // Each job gets its own folder named after its id, under both the
                                 // input and output roots.
-                                String outputPath = Path.Combine(taskConfiguration.OutputPath, jobToProcess.JobId.ToString());
+                                String outputPath = Path.Combine(taskConfiguration.OutputPath, jobToProcess.JobId);
                                 Directory.CreateDirectory(outputPath);
                                 jobToProcess.ProcessId = this.ProcessId;
                                 jobToProcess.MaxInDesignInstances = taskConfiguration.MaxInDesignInstances;
                                 log.Info("Starting job id '{0}'", jobToProcess.JobId);
-                                jobToProcess.Content = plugin.OnProcess(jobToProcess, Path.Combine(taskConfiguration.InputPath, jobToProcess.JobId.ToString()), outputPath);
+                                jobToProcess.Content = plugin.OnProcess(jobToProcess, Path.Combine(taskConfiguration.InputPath, jobToProcess.JobId), outputPath);
                             }
                             // Status is set and the instance freed before the update, so a
                             // recorded "finish" or "error" is final for the job.
