@@ -244,10 +244,10 @@ namespace MelodyManager
                         }
                     }
                 }
-                catch (Exception q)
+                catch (Exception ex)
                 {
                     log.WarnException(
-                        "Unable to load the queue from XML file; start working with an empty list", q);
+                        "Unable to load the queue from XML file; start working with an empty list", ex);
                     Controller.Jobs = new List<Job>();
                 }
             }

@@ -38,17 +38,17 @@ namespace MelodyManager
                     var jobOutputFolder = new DirectoryInfo(CombineInFolder(currentTaskConfiguration.OutputPath, jobId));
                     if (jobOutputFolder.Exists)
                     {
-                        var outputFile = jobOutputFolder.GetFiles();
-                        if (outputFile.Length > 0)
+                        var outputFiles = jobOutputFolder.GetFiles();
+                        if (outputFiles.Length > 0)
                         {
                             // Each job is expected to leave exactly one file. When there are
                             // several, GetFiles order decides which one is returned.
-                            if (outputFile.Length>1)
+                            if (outputFiles.Length>1)
                             {
                                 log.Warn("More than one file have been found in '{0}' : Only first will be send", jobOutputFolder.FullName);
                             }
 
-                            FileInfo result = outputFile[0];
+                            FileInfo result = outputFiles[0];
 							// The extension is lower-cased before the MIME lookup, so ".PDF" and
 							// ".pdf" map to the same type.
 							string contentType = MimeType.Get(result.Extension.ToLower());
@@ -419,19 +419,19 @@ namespace MelodyManager
                 {
                     foreach (Job jobToRender in jobList)
                     {
-                        Result job = new Result();
+                        Result jobResult = new Result();
                         if (jobToRender.Status == "waiting")
                         {
                             var jobQuery = Controller.Jobs.Where(jb => jb.Status == "waiting" && jb.Task == jobToRender.Task && jb.Priority <= jobToRender.Priority && jb.InsertionDate <= jobToRender.InsertionDate);
-                            job.Index = jobQuery.Count();
+                            jobResult.Index = jobQuery.Count();
                         }
                         else
-                            job.Index = 0;
-                        job.jobId = jobToRender.JobId;
-                        job.Message = jobToRender.Message;
-                        job.Status = jobToRender.Status;
-                        job.Content = jobToRender.Content;
-                        result.Add(job);
+                            jobResult.Index = 0;
+                        jobResult.jobId = jobToRender.JobId;
+                        jobResult.Message = jobToRender.Message;
+                        jobResult.Status = jobToRender.Status;
+                        jobResult.Content = jobToRender.Content;
+                        result.Add(jobResult);
                     }
                 }
                 return Controller.SerializeObject(typeof(List<Result>), result);

@@ -15,15 +15,15 @@ namespace MelodyManager
         public object Create(
           object parent, object configContext, System.Xml.XmlNode section)
         {
-            List<TaskConfiguration> myConfigObject = new List<TaskConfiguration>();
-            foreach (XmlNode tasks in section.SelectNodes("*"))
+            List<TaskConfiguration> taskConfigurations = new List<TaskConfiguration>();
+            foreach (XmlNode taskNode in section.SelectNodes("*"))
             {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(TaskConfiguration));
                 // The as-cast leaves a null entry for a node that does not deserialize to
                 // TaskConfiguration.
-                myConfigObject.Add(xmlSerializer.Deserialize(new StringReader(tasks.OuterXml)) as TaskConfiguration);
+                taskConfigurations.Add(xmlSerializer.Deserialize(new StringReader(taskNode.OuterXml)) as TaskConfiguration);
             }
-            return myConfigObject;
+            return taskConfigurations;
         }
     }
 }
